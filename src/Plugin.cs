@@ -351,7 +351,7 @@ namespace QuanoTia
         {
             ImproveResourceService.Shutdown();
             if (Harmony != null)
-                Harmony.UnpatchSelf();
+                Harmony.UnpatchAll(Harmony.Id);
             ServerSyncBridge.Reset();
         }
 

@@ -7,6 +7,8 @@ using UnityEngine;
 
 namespace QuanoTia.Core
 {
+    using Patches = HarmonyLib.Patches;
+
     /// <summary>
     ///   Removes external Harmony patches from the Runeforging Improve cost, UI and resource methods while
     ///   leaving unrelated patches from the same external plugin intact.

@@ -1,6 +1,6 @@
 using BepInEx;
 using HarmonyLib;
-using LitJson2;
+using LitJson;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -12,6 +12,8 @@ using UnityEngine;
 
 namespace QuanoTia.Resources
 {
+    using Patches = HarmonyLib.Patches;
+
     public static class ImproveResourceService
     {
         /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using QuanoTia.Config;
 using QuanoTia.Core;
 using HarmonyLib;
 using UnityEngine;

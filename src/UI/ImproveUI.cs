@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using QuanoTia.Config;
 using QuanoTia.Core;
 using QuanoTia.LocalizationSystem;
 using HarmonyLib;
