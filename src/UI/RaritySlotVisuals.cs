@@ -57,12 +57,16 @@ namespace QuanoTia.UI
         }
 
         /// <summary>
-        /// The gradient sits just before the icon in sibling order, so it draws behind it.
+        /// The gradient fills the slot and sits just before the icon in sibling order, so it draws
+        /// behind it.
         /// </summary>
         private static Image CreateGradient(Transform slot, Image icon, string gradientName)
         {
             GameObject go = new GameObject(gradientName);
-            go.AddComponent<RectTransform>();
+            RectTransform rect = go.AddComponent<RectTransform>();
+            rect.anchorMin = Vector2.zero;
+            rect.anchorMax = new Vector2(1f, 1f);
+            rect.sizeDelta = Vector2.zero;
             go.transform.SetParent(slot, false);
             go.transform.SetSiblingIndex(icon.transform.GetSiblingIndex());
 
