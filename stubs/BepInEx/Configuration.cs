@@ -31,13 +31,11 @@ namespace BepInEx.Configuration
     public class ConfigDescription
     {
         public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
         public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? string.Empty;
-            AcceptableValues = acceptableValues;
             Tags = tags ?? new object[0];
         }
     }
@@ -88,7 +86,7 @@ namespace BepInEx.Configuration
             {
                 if (Equals(_typedValue, value)) return;
                 _typedValue = value;
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -104,7 +102,6 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin _owner;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
@@ -117,8 +114,6 @@ namespace BepInEx.Configuration
         public IEnumerable<ConfigDefinition> Keys => _entries.Keys;
 
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -134,9 +129,6 @@ namespace BepInEx.Configuration
             Save();
             return entry;
         }
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-            => Bind(section, key, defaultValue, new ConfigDescription(description));
 
         /// <summary>Reads the file again; values for bound entries are applied, the rest kept as orphans.</summary>
         public void Reload()
@@ -193,18 +185,6 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
-        {
-            if (SaveOnConfigSet) Save();
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-        }
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
     /// <summary>Turns setting values into the file's text and back, with the invariant culture.</summary>
