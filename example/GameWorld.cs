@@ -31,8 +31,9 @@ namespace Example
 
         /// <summary>
         /// Loads the plugin (Awake), builds the world, and runs the first frame (the plugin's Start).
+        /// The game starts in the player's selected language.
         /// </summary>
-        public static GameWorld Load(string configPath)
+        public static GameWorld Load(string configPath, string language = "English")
         {
             Paths.ConfigPath = Path.GetFullPath(configPath);
             Directory.CreateDirectory(Paths.ConfigPath);
@@ -41,7 +42,7 @@ namespace Example
             GameObject loader = new GameObject("BepInEx_Manager");
             world.Plugin = loader.AddComponent<Plugin>();
             Chainloader.PluginInfos[Plugin.ModGuid] = world.Plugin.Info;
-            Localization.instance.SetupLanguage("English");
+            Localization.instance.SetupLanguage(language);
             world.Build();
             EngineLoop.RunFrame();
             return world;

@@ -11,7 +11,7 @@ namespace Example
         public static int Main(string[] args)
         {
             string configPath = args.Length > 0 ? args[0] : Path.Combine(".", "BepInEx", "config");
-            GameWorld world = GameWorld.Load(configPath);
+            GameWorld world = GameWorld.Load(configPath, args.Length > 1 ? args[1] : "English");
             string line;
             while ((line = System.Console.In.ReadLine()) != null)
                 world.RunLine(line);

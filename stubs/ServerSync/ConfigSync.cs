@@ -60,19 +60,7 @@ internal abstract class CustomSyncedValueBase
 	public object LocalBaseValue;
 	/// <summary>True where this game is the source of the values (a server, or no connection).</summary>
 	public bool localIsOwner = true;
-	private object boxedValue;
-
-	public event Action ValueChanged;
-
-	public object BoxedValue
-	{
-		get => boxedValue;
-		set
-		{
-			boxedValue = value;
-			ValueChanged?.Invoke();
-		}
-	}
+	public object BoxedValue;
 
 	protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type, int priority)
 	{
