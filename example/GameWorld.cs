@@ -68,6 +68,27 @@ namespace Example
             return Player.GetInventory().AddItem(item) ? item : null;
         }
 
+        /// <summary>Loads another plugin as the loader does: it wakes and is listed by its GUID.</summary>
+        public T LoadPlugin<T>() where T : BaseUnityPlugin
+        {
+            T plugin = new GameObject(typeof(T).Name).AddComponent<T>();
+            Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
+            return plugin;
+        }
+
+        /// <summary>Places a chest at the position holding the given stacks.</summary>
+        public Container PlaceContainer(Vector3 position, params (string prefab, int amount)[] stacks)
+        {
+            Container chest = Wake<Container>("piece_chest", c => c.transform.position = position);
+            foreach ((string prefab, int amount) in stacks)
+            {
+                ItemDrop.ItemData item = Prefabs[prefab].GetComponent<ItemDrop>().m_itemData.Clone();
+                item.m_stack = amount;
+                chest.GetInventory().AddItem(item);
+            }
+            return chest;
+        }
+
         /// <summary>Destroys the plugin (its OnDestroy runs) and the world, and forgets the loaded plugins.</summary>
         public void Unload()
         {

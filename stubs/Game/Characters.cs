@@ -240,6 +240,7 @@ public class Player : Humanoid
             if (recipe.m_enabled && recipe.m_item != null && m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name)) available.Add(recipe);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Piece.Requirement[] resources, bool discover, int qualityLevel)
     {
         if (NoCostCheat()) return true;
@@ -255,6 +256,7 @@ public class Player : Humanoid
 
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel) => ConsumeResources(requirements, qualityLevel, -1, 1);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality, int multiplier)
     {
         foreach (Piece.Requirement requirement in requirements)

@@ -95,7 +95,8 @@ namespace UnityEngine
         {
             Object copy = (Object)MemberwiseClone();
             typeof(Object).GetField("_id", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, ++_nextId);
-            copy.name = name + "(Clone)";
+            // A component's name is its game object's, which the copy still shares here.
+            if (!(copy is Component)) copy.name = name + "(Clone)";
             return copy;
         }
     }
