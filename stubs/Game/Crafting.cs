@@ -35,10 +35,13 @@ public class CraftingStation : MonoBehaviour
 
     public bool IsInUse() => m_lastInUse >= 0f && Time.time - m_lastInUse < 1f;
 
-    /// <summary>A station takes no items.</summary>
+    /// <summary>An item used on the station within reach marks it in use; a station takes no items.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
+        Player player = user as Player;
+        if (player == null || !InUseDistance(player) || !CheckUsable(player, true)) return false;
+        PokeInUse();
         return false;
     }
 
