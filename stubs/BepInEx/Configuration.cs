@@ -130,6 +130,9 @@ namespace BepInEx.Configuration
             return entry;
         }
 
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
+            => Bind(section, key, defaultValue, new ConfigDescription(description));
+
         /// <summary>Reads the file again; values for bound entries are applied, the rest kept as orphans.</summary>
         public void Reload()
         {
