@@ -36,6 +36,11 @@ namespace Example
         {
             Paths.ConfigPath = Path.GetFullPath(configPath);
             Directory.CreateDirectory(Paths.ConfigPath);
+            // As the loader does, other plugins' assemblies in the plugins folder beside the config
+            // folder are loaded first (none unless a run puts one there).
+            string plugins = Path.Combine(Path.GetDirectoryName(Paths.ConfigPath), "plugins");
+            if (Directory.Exists(plugins))
+                foreach (string dll in Directory.GetFiles(plugins, "*.dll")) System.Reflection.Assembly.LoadFrom(dll);
 
             GameWorld world = new GameWorld();
             GameObject loader = new GameObject("BepInEx_Manager");
@@ -94,7 +99,7 @@ namespace Example
                 f.transform.position = new Vector3(0f, 0f, 1.5f);
             });
 
-            Wake<ZNetScene>("ZNetScene", s => s.m_prefabs = new List<GameObject>(Prefabs.Values));
+            Wake<ZNetScene>("ZNetScene", s => s.m_prefabs = new List<GameObject>(Prefabs.Values) { Forge.gameObject });
             Wake<ObjectDB>("ObjectDB", db =>
             {
                 db.m_items = new List<GameObject>(Prefabs.Values);
@@ -107,7 +112,9 @@ namespace Example
 
             GameObject playerObject = new GameObject("Player");
             playerObject.SetActive(false);
-            playerObject.AddComponent<Skills>();
+            Skills skills = playerObject.AddComponent<Skills>();
+            foreach (Skills.SkillType type in System.Enum.GetValues(typeof(Skills.SkillType)))
+                if (type != Skills.SkillType.None && type != Skills.SkillType.All) skills.m_skills.Add(new Skills.SkillDef { m_skill = type });
             playerObject.AddComponent<VisEquipment>();
             Player = playerObject.AddComponent<Player>();
             Player.m_playerID = 1001;

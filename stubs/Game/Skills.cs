@@ -147,8 +147,14 @@ public class Skills : MonoBehaviour
         }
     }
 
+    /// <summary>Sets the skill back to level 0 with no progress.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ResetSkill(SkillType skillType) => m_skillData.Remove(skillType);
+    public void ResetSkill(SkillType skillType)
+    {
+        if (!m_skillData.TryGetValue(skillType, out Skill skill)) return;
+        skill.m_level = 0f;
+        skill.m_accumulator = 0f;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheatRaiseSkill(string name, float value, bool showMessage = true)

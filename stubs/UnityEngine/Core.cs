@@ -95,7 +95,9 @@ namespace UnityEngine
         {
             Object copy = (Object)MemberwiseClone();
             typeof(Object).GetField("_id", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, ++_nextId);
-            copy.name = name + "(Clone)";
+            // A copied component shares its game object until the copy is attached, so only a copy
+            // that is not a component is renamed here.
+            if (!(copy is Component)) copy.name = name + "(Clone)";
             return copy;
         }
     }
