@@ -98,6 +98,8 @@ namespace Example
         /// <summary>Destroys the plugin (its OnDestroy runs) and the world, and forgets the loaded plugins.</summary>
         public void Unload()
         {
+            // Leaving the world closes the inventory first, as the game does.
+            if (Gui != null) Gui.Hide();
             if (Plugin != null) Object.Destroy(Plugin.gameObject);
             foreach (GameObject go in Object.FindObjectsOfType<GameObject>(true)) Object.Destroy(go);
             Chainloader.PluginInfos.Clear();
