@@ -346,7 +346,7 @@ public class InventoryGui : MonoBehaviour
         }
         bool canCraft = player.HaveRequirements(recipe, false, quality) && (station == null || station.CheckUsable(player, false));
         m_craftButton.interactable = canCraft;
-        m_craftButton.GetComponentInChildren<TMP_Text>().text = Localization.instance.Localize(item != null ? "$inventory_upgradebutton" : "$inventory_craftbutton");
+        m_craftButton.GetComponentInChildren<TMP_Text>(true).text = Localization.instance.Localize(item != null ? "$inventory_upgradebutton" : "$inventory_craftbutton");
         m_craftButton.GetComponent<UITooltip>().m_text = canCraft ? string.Empty : Localization.instance.Localize("$msg_missingrequirement");
         if (m_craftTimer < 0f)
         {

@@ -95,7 +95,7 @@ namespace UnityEngine
         {
             Object copy = (Object)MemberwiseClone();
             typeof(Object).GetField("_id", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, ++_nextId);
-            copy.name = name + "(Clone)";
+            copy._name = name + "(Clone)";
             return copy;
         }
     }
