@@ -25,7 +25,7 @@ namespace Tests
             ItemDrop.ItemData sword = World.Give("SwordIron");
             sword.SetRarity(rarity);
             sword.SetCreator(World.Player);
-            sword.SetCustomName("Oathkeeper");
+            sword.SetCustomName("Ember");
             return sword;
         }
 
@@ -67,7 +67,7 @@ namespace Tests
             Assert.NotSame(sword, upgraded);
             Assert.Equal(2, upgraded.m_quality);
             Assert.Equal(ItemRarity.Epic, upgraded.GetRarity());
-            Assert.Equal((1001L, "Builder", "Oathkeeper"), (upgraded.GetCreatorId(), upgraded.GetCreatorName(), upgraded.GetCustomName()));
+            Assert.Equal((1001L, "Builder", "Ember"), (upgraded.GetCreatorId(), upgraded.GetCreatorName(), upgraded.GetCustomName()));
 
             World.Forge.m_upgrader = true;
             Harmony harmony = new Harmony("tests.upgrade-lost");
@@ -88,7 +88,7 @@ namespace Tests
             shield.SetRarity(ItemRarity.Rare);
             List<InventoryGui.RecipeDataPair> rows = OpenUpgradeTab();
             string RowName(ItemDrop.ItemData item) => rows.First(r => r.ItemData == item).InterfaceElement.transform.Find("name").GetComponent<TMP_Text>().text;
-            Assert.Equal("<color=#B040FF>Oathkeeper</color>", RowName(sword));
+            Assert.Equal("<color=#B040FF>Ember</color>", RowName(sword));
             Assert.Equal("<color=#4090FF>$item_shield_wood</color>", RowName(shield));
 
             Select(rows, shield);
@@ -96,13 +96,13 @@ namespace Tests
             Assert.Equal("<color=#4090FF>$item_shield_wood</color>", World.Gui.m_recipeName.text);
             Select(rows, sword);
             World.Frames(1);
-            Assert.Equal("<color=#B040FF>Oathkeeper</color>", World.Gui.m_recipeName.text);
+            Assert.Equal("<color=#B040FF>Ember</color>", World.Gui.m_recipeName.text);
 
             // A rename changes neither quality nor rarity: the gate keeps the cached preview until
             // the tab press invalidates it.
             sword.SetCustomName("Dawn");
             World.Frames(1);
-            Assert.Equal("<color=#B040FF>Oathkeeper</color>", World.Gui.m_recipeName.text);
+            Assert.Equal("<color=#B040FF>Ember</color>", World.Gui.m_recipeName.text);
             World.Gui.m_tabCraft.Click();
             World.Gui.m_tabUpgrade.Click();
             World.Frames(1);
@@ -121,7 +121,7 @@ namespace Tests
                 AddedName(new Inventory("Chest", null, 2, 2), "SwordIron", 0), AddedName(Inventory, "SledgeIron", 0)
             };
             UpgradeCustomDataPreserver.ActiveUpgrade = null;
-            Assert.Equal(new[] { "Oathkeeper", "", "", "" }, names);
+            Assert.Equal(new[] { "Ember", "", "", "" }, names);
 
             // A DoCrafting that throws still clears the state, so a later craft gets no data.
             Traverse gui = Traverse.Create(World.Gui);
