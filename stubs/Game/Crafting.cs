@@ -33,8 +33,6 @@ public class CraftingStation : MonoBehaviour
 
     public void PokeInUse() => m_lastInUse = Time.time;
 
-    public bool IsInUse() => m_lastInUse >= 0f && Time.time - m_lastInUse < 1f;
-
     /// <summary>An item used on the station within reach marks it in use; a station takes no items.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
@@ -205,7 +203,6 @@ public class InventoryGui : MonoBehaviour
 
     public bool IsVisible() => m_visible;
     public bool InCraftTab() => !m_tabCraft.interactable;
-    public bool InUpgradeTab() => !m_tabUpgrade.interactable;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)

@@ -20,8 +20,6 @@ public class Inventory
         m_height = h;
     }
 
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
     public void GetAllItems(string name, List<ItemDrop.ItemData> items)

@@ -97,7 +97,6 @@ public class ItemDrop : MonoBehaviour, ISerializationCallbackReceiver
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
-            public float m_weight = 1f;
             public float m_armor;
             public float m_armorPerLevel;
             public float m_maxDurability = 100f;
@@ -280,7 +279,6 @@ public class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
 
         /// <summary>The amount for crafting (quality 1) or for upgrading to the given quality.</summary>
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;

@@ -68,7 +68,6 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
     public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key);
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key);
 }
 
 /// <summary>The network session: a server (local or dedicated) or a client of one.</summary>
@@ -120,14 +119,11 @@ public class ZPackage
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public void SetPos(int pos) => m_stream.Position = pos;
     public void Write(string data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public string ReadString() => m_reader.ReadString();
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
 }
 

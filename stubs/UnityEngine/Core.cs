@@ -38,7 +38,6 @@ namespace UnityEngine
 
         public virtual string name { get => _name; set => _name = value ?? string.Empty; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
@@ -56,8 +55,6 @@ namespace UnityEngine
             else if (obj is Component c) c.gameObject.RemoveComponent(c);
             else obj.m_destroyed = true;
         }
-
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
@@ -185,7 +182,6 @@ namespace UnityEngine
             Component c = (Component)Activator.CreateInstance(componentType, true);
             c.m_gameObject = this;
             m_components.Add(c);
-            foreach (RequireComponent unused in componentType.GetCustomAttributes(typeof(RequireComponent), true)) { }
             if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent(typeof(ParticleSystemRenderer));
             if (c is Behaviour b && activeInHierarchy)
             {

@@ -200,7 +200,6 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
 
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
 
         internal override Object CopyPlain()
         {
@@ -308,18 +307,6 @@ namespace UnityEngine
         RGBA32 = 4
     }
 
-    public enum FilterMode
-    {
-        Point,
-        Bilinear
-    }
-
-    public enum TextureWrapMode
-    {
-        Repeat,
-        Clamp
-    }
-
     public class Texture2D : Object
     {
         private readonly Color[] _pixels;
@@ -327,8 +314,6 @@ namespace UnityEngine
 
         public int width { get; }
         public int height { get; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
