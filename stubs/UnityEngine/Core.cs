@@ -109,19 +109,9 @@ namespace UnityEngine
         private bool _activeSelf = true;
         internal static readonly List<GameObject> All = new List<GameObject>();
 
-        public GameObject() : this("New Game Object") { }
+        public GameObject(string name) : this(name, true) { }
 
-        public GameObject(string name) : this(name, new Type[0]) { }
-
-        public GameObject(string name, params Type[] components)
-        {
-            this.name = name;
-            All.Add(this);
-            AddComponent(typeof(Transform));
-            foreach (Type t in components) AddComponent(t);
-        }
-
-        /// <summary>Builds a game object that is inactive from the start, so no Awake runs until it is activated.</summary>
+        /// <summary>Builds a game object that can be inactive from the start, so no Awake runs until it is activated.</summary>
         internal GameObject(string name, bool active)
         {
             this.name = name;
@@ -134,7 +124,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !m_destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public int layer { get; set; }
 
         public void SetActive(bool value)
         {
