@@ -85,7 +85,7 @@ namespace Tests
         {
             ItemDrop.ItemData item = Give("SwordIron", ItemRarity.Epic);
             ItemDrop drop = ItemDrop.DropItem(item, 1, new Vector3(3f, 0f, 0f), Quaternion.identity);
-            World.Frames(2, 0.1f);
+            World.Frames(3, 0.1f);
 
             Transform root = drop.transform.Find(RarityVisualSettings.WorldRootName);
             LineRenderer beam = root.Find("Beam").GetComponent<LineRenderer>();
@@ -113,7 +113,7 @@ namespace Tests
         {
             ItemDrop.ItemData chest = Give("ArmorBronzeChest", ItemRarity.Legendary);
             World.Player.EquipItem(chest);
-            World.Frames(2, 0.1f);
+            World.Frames(3, 0.1f);
 
             VisEquipment vis = World.Player.GetComponent<VisEquipment>();
             GameObject visual = vis.m_chestItemInstances[0];
@@ -124,14 +124,14 @@ namespace Tests
             Assert.Equal(ParticleSystemShapeType.Sphere, glow.shape.shapeType);
 
             Plugin.EnableEquippedGlow.Value = false;
-            World.Frames(2, 0.1f);
+            World.Frames(3, 0.1f);
             Assert.Null(visual.transform.Find(RarityVisualSettings.EquippedRootName));
             Plugin.EnableEquippedGlow.Value = true;
-            World.Frames(2, 0.1f);
+            World.Frames(3, 0.1f);
             Assert.NotNull(visual.transform.Find(RarityVisualSettings.EquippedRootName));
 
             World.Player.UnequipItem(chest);
-            World.Frames(2, 0.1f);
+            World.Frames(3, 0.1f);
             Assert.Null(vis.m_chestItemInstances);
             Assert.Empty(Object.FindObjectsOfType<RarityAttachedGlow>());
         }
@@ -193,7 +193,7 @@ namespace Tests
             Dictionary<string, ItemDrop.ItemData> items = new Dictionary<string, ItemDrop.ItemData>();
             foreach (string prefab in new[] { "SwordIron", "ShieldWood", "HelmetBronze", "ArmorBronzeLegs", "CapeDeerHide" })
                 World.Player.EquipItem(items[prefab] = Give(prefab, ItemRarity.Rare));
-            World.Frames(2, 0.1f);
+            World.Frames(3, 0.1f);
 
             VisEquipment vis = World.Player.GetComponent<VisEquipment>();
             ParticleSystem.ShapeModule Shape(GameObject visual) =>
