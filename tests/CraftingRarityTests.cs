@@ -25,6 +25,11 @@ namespace Tests
         [Fact]
         public void CraftingRollsCapsStampsAndRewards()
         {
+            // A craft that aborts (no materials) leaves an older unrolled sword alone.
+            ItemDrop.ItemData older = World.Give("SwordIron");
+            Assert.Same(older, Craft("SwordIron", 0));
+            Assert.False(older.m_customData.ContainsKey(RarityData.KeyRarity));
+
             World.Give("Wood", 50);
             World.Give("Iron", 50);
             World.Give("Iron", 50);

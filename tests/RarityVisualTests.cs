@@ -134,6 +134,12 @@ namespace Tests
             World.Frames(3, 0.1f);
             Assert.Null(vis.m_chestItemInstances);
             Assert.Empty(Object.FindObjectsOfType<RarityAttachedGlow>());
+
+            // A sheathed rare sword glows on the back.
+            World.Player.EquipItem(Give("SwordIron", ItemRarity.Rare));
+            World.Player.HideHandItems();
+            World.Frames(3, 0.1f);
+            Assert.NotNull(vis.m_rightBackItemInstance.transform.Find(RarityVisualSettings.EquippedRootName));
         }
 
         [Theory]
@@ -206,7 +212,7 @@ namespace Tests
             // Armour: a sphere from the bounds (largest extent 0.3), clamped per type.
             Assert.Equal(ParticleSystemShapeType.Sphere, Shape(vis.m_helmetItemInstance).shapeType);
             Assert.Equal(0.3f, Shape(vis.m_helmetItemInstance).radius, 4);
-            Assert.Equal(0.35f, Shape(vis.m_legItemInstances[0]).radius, 4);
+            Assert.Equal(0.26f, Shape(vis.m_legItemInstances[0]).radius, 4);
             Assert.Equal(new Vector3(0f, -0.32f + 0.3f, 0f), vis.m_legItemInstances[0].transform.Find(RarityVisualSettings.EquippedRootName).localPosition);
             // The cape is a flat box: bounds (0.5, 0.6, 0.4) * 0.72 with its thinnest axis set to 0.06.
             Assert.Equal(ParticleSystemShapeType.Box, Shape(vis.m_shoulderItemInstances[0]).shapeType);

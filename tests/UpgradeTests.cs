@@ -138,9 +138,11 @@ namespace Tests
         }
 
         [Fact]
-        public void FallbackTakesTheSameSlotFirstThenAQualityChangeThenTheFirstMatch()
+        public void FallbackTakesTheSameSlotFirstThenAQualityChangeThenTheFirstMatchWithoutData()
         {
             UpgradeCustomDataPreserver.UpgradeState state = Capture(Sword(ItemRarity.Epic));
+            // A copy with custom data of its own is never taken.
+            World.Give("SwordIron").SetCustomName("Other");
             ItemDrop.ItemData first = World.Give("SwordIron");
             World.Give("SwordIron", 1, 2).m_variant = 1;
             ItemDrop.ItemData raised = World.Give("SwordIron", 1, 2);

@@ -196,7 +196,7 @@ namespace QuanoTia.Compatibility
             }
 
             // The slot lookup found no match, so the whole inventory is scanned. A candidate whose
-            // quality differs wins at once; otherwise the first match is used.
+            // quality differs wins at once; otherwise the first match without custom data is used.
             List<ItemDrop.ItemData> items = state.Inventory.GetAllItems();
             ItemDrop.ItemData bestWithoutCustomData = null;
             for (int i = 0; i < items.Count; i++)
@@ -219,7 +219,7 @@ namespace QuanoTia.Compatibility
                     return candidate;
                 }
 
-                if (bestWithoutCustomData == null)
+                if (bestWithoutCustomData == null && (candidate.m_customData == null || candidate.m_customData.Count == 0))
                 {
                     bestWithoutCustomData = candidate;
                 }

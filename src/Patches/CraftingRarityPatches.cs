@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 using QuanoTia.LocalizationSystem;
@@ -11,7 +12,16 @@ namespace QuanoTia.Patches
     [HarmonyPatch(typeof(InventoryGui), "DoCrafting", new[] { typeof(Player) })]
     public static class CraftingRarityPatches
     {
-        private static void Postfix(InventoryGui __instance)
+        /// <summary>
+        /// Notes the items held before the craft, so an aborted craft never takes one of them as
+        /// the new item.
+        /// </summary>
+        private static void Prefix(out List<ItemDrop.ItemData> __state)
+        {
+            __state = Player.m_localPlayer != null ? new List<ItemDrop.ItemData>(((Humanoid)Player.m_localPlayer).GetInventory().GetAllItems()) : null;
+        }
+
+        private static void Postfix(InventoryGui __instance, List<ItemDrop.ItemData> __state)
         {
             Player player = Player.m_localPlayer;
             if (player == null) return;
@@ -26,10 +36,11 @@ namespace QuanoTia.Patches
             ItemDrop.ItemData source = recipe.m_item.m_itemData;
             if (!ItemFilters.IsRarityEligible(source)) return;
 
-            // Takes the last matching inventory slot as the new item. The rarity-key check below
-            // keeps an older, already rolled item from being rerolled or paying XP twice.
+            // Takes the last matching inventory slot as the new item; one held before the craft
+            // means nothing was crafted. The rarity-key check below keeps an older, already rolled
+            // item from being rerolled or paying XP twice.
             ItemDrop.ItemData crafted = FindNewestMatchingItem(player, source.m_shared.m_name);
-            if (crafted == null) return;
+            if (crafted == null || (__state != null && __state.Contains(crafted))) return;
             if (crafted.m_customData != null && crafted.m_customData.ContainsKey("Brivovel.Rarity")) return;
 
             float factor = RarityMath.GetRuneforgingFactor();

@@ -411,8 +411,9 @@ namespace QuanoTia.UI
             }
 
             ItemDrop.ItemData item = ImproveUIState.PendingImproveItem;
-            // Stops the timer if the item has gone or has reached its maximum while waiting.
-            if (item == null || !MaximumRarityRules.CanAdvance(item))
+            // Stops the timer if the item has gone (or left the inventory) or has reached its
+            // maximum while waiting.
+            if (item == null || !player.GetInventory().ContainsItem(item) || !MaximumRarityRules.CanAdvance(item))
             {
                 ImproveUIState.CancelImproveProgress();
                 gui.m_craftProgressPanel.gameObject.SetActive(false);

@@ -186,9 +186,8 @@ namespace QuanoTia.UI
     {
         static bool Prefix(InventoryGui __instance)
         {
-            // This checks only Active, so cancel is intercepted even when the improve tab is not
-            // shown.
-            if (!ImproveUIState.Active)
+            // Without the improve tab shown, the vanilla cancel runs.
+            if (!ImproveUIState.Active || !ImproveUI.ShouldShowImproveTab(__instance))
                 return true;
 
             // Cancels the progress bar and restores the normal button state

@@ -49,6 +49,8 @@ namespace QuanoTia.VFX
 
         static readonly FieldInfo FI_RightItem = AccessTools.Field(typeof(Humanoid), "m_rightItem") ?? AccessTools.Field(typeof(Player), "m_rightItem");
         static readonly FieldInfo FI_LeftItem = AccessTools.Field(typeof(Humanoid), "m_leftItem") ?? AccessTools.Field(typeof(Player), "m_leftItem");
+        static readonly FieldInfo FI_HiddenRightItem = AccessTools.Field(typeof(Humanoid), "m_hiddenRightItem") ?? AccessTools.Field(typeof(Player), "m_hiddenRightItem");
+        static readonly FieldInfo FI_HiddenLeftItem = AccessTools.Field(typeof(Humanoid), "m_hiddenLeftItem") ?? AccessTools.Field(typeof(Player), "m_hiddenLeftItem");
         static readonly FieldInfo FI_HelmetItem = AccessTools.Field(typeof(Humanoid), "m_helmetItem") ?? AccessTools.Field(typeof(Player), "m_helmetItem");
         static readonly FieldInfo FI_ChestItem = AccessTools.Field(typeof(Humanoid), "m_chestItem") ?? AccessTools.Field(typeof(Player), "m_chestItem");
         static readonly FieldInfo FI_LegItem = AccessTools.Field(typeof(Humanoid), "m_legItem") ?? AccessTools.Field(typeof(Player), "m_legItem");
@@ -82,9 +84,9 @@ namespace QuanoTia.VFX
 
             AttachToSingle(FI_RightItemInstance, visEquipment, rightItem);
             AttachToSingle(FI_LeftItemInstance, visEquipment, leftItem);
-            // Back-slot instances get the same item as the matching hand.
-            AttachToSingle(FI_RightBackItemInstance, visEquipment, rightItem);
-            AttachToSingle(FI_LeftBackItemInstance, visEquipment, leftItem);
+            // Back-slot instances show the sheathed (hidden) hand items.
+            AttachToSingle(FI_RightBackItemInstance, visEquipment, GetFieldItem(FI_HiddenRightItem, __instance));
+            AttachToSingle(FI_LeftBackItemInstance, visEquipment, GetFieldItem(FI_HiddenLeftItem, __instance));
 
             AttachToSingle(FI_HelmetItemInstance, visEquipment, GetFieldItem(FI_HelmetItem, __instance));
 

@@ -355,8 +355,8 @@ namespace QuanoTia.VFX
                     profile.LocalOffset = new Vector3(0f, -0.32f, 0f);
                     profile.RadiusMultiplier = 0.55f;
                     profile.RadiusExtra = 0.02f;
-                    profile.MinRadius = 0.35f;
-                    profile.MaxRadius = 0.26f;
+                    profile.MinRadius = 0.26f;
+                    profile.MaxRadius = 0.35f;
                     break;
 
                 case ItemDrop.ItemData.ItemType.Shoulder:

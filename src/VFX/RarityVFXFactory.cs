@@ -97,6 +97,8 @@ public static class RarityVFXFactory
         // than added.
         renderer = glowObject.GetComponent<ParticleSystemRenderer>();
 
+        // A new system plays at once, and its duration can only be set while it is stopped.
+        glow.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
         ConfigureGlow(glow, renderer, settings);
         glow.Play();
         return glow;

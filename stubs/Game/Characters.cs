@@ -1,7 +1,7 @@
 // Stand-in for the game's characters (global namespace): characters with their status effects,
-// humanoids with an inventory and equipment slots and the visuals of what they wear, and the
-// player with its skills, custom data, known recipes, crafting requirements, equipment modifiers,
-// messages and save/load.
+// humanoids with an inventory, equipment slots, sheathed hand items and the visuals of what they
+// wear, and the player with its skills, custom data, known recipes, crafting requirements,
+// equipment modifiers, messages and save/load.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -62,6 +62,8 @@ public class VisEquipment : MonoBehaviour
     {
         m_rightItemInstance = Single(m_rightItemInstance, owner.m_rightItem);
         m_leftItemInstance = Single(m_leftItemInstance, owner.m_leftItem);
+        m_rightBackItemInstance = Single(m_rightBackItemInstance, owner.m_hiddenRightItem);
+        m_leftBackItemInstance = Single(m_leftBackItemInstance, owner.m_hiddenLeftItem);
         m_helmetItemInstance = Single(m_helmetItemInstance, owner.m_helmetItem);
         m_chestItemInstances = Many(m_chestItemInstances, owner.m_chestItem);
         m_legItemInstances = Many(m_legItemInstances, owner.m_legItem);
@@ -100,6 +102,8 @@ public class Humanoid : Character
     protected Inventory m_inventory;
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
+    public ItemDrop.ItemData m_hiddenRightItem;
+    public ItemDrop.ItemData m_hiddenLeftItem;
     public ItemDrop.ItemData m_helmetItem;
     public ItemDrop.ItemData m_chestItem;
     public ItemDrop.ItemData m_legItem;
@@ -162,6 +166,17 @@ public class Humanoid : Character
         }
         if (m_visEquipment != null) m_visEquipment.UpdateEquipmentVisuals(this);
         return true;
+    }
+
+    /// <summary>Sheathes the hand items: they leave the hands and are shown on the back.</summary>
+    public void HideHandItems()
+    {
+        ItemDrop.ItemData right = m_rightItem, left = m_leftItem;
+        UnequipItem(right);
+        UnequipItem(left);
+        m_hiddenRightItem = right;
+        m_hiddenLeftItem = left;
+        if (m_visEquipment != null) m_visEquipment.UpdateEquipmentVisuals(this);
     }
 
     public void UnequipItem(ItemDrop.ItemData item)

@@ -173,6 +173,12 @@ namespace UnityEngine
         Box = 5
     }
 
+    public enum ParticleSystemStopBehavior
+    {
+        StopEmittingAndClear,
+        StopEmitting
+    }
+
     public enum ParticleSystemRenderMode
     {
         Billboard
@@ -200,6 +206,7 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
 
         public void Play() => isPlaying = true;
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => isPlaying = false;
 
         internal override Object CopyPlain()
         {
