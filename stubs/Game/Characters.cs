@@ -122,9 +122,14 @@ public class Humanoid : Character
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
-    /// <summary>Puts the item into the slot its type wears it in, replacing what was there.</summary>
+    /// <summary>Puts the item into the slot its type wears it in, replacing what was there; a hand item clears what was sheathed.</summary>
     public bool EquipItem(ItemDrop.ItemData item)
     {
+        if (item.IsWeapon() || item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield)
+        {
+            m_hiddenRightItem = null;
+            m_hiddenLeftItem = null;
+        }
         switch (item.m_shared.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.OneHandedWeapon:
