@@ -40,7 +40,7 @@ namespace QuanoTia.Patches
 
             cached.Frame = frame;
             cached.Movement = cached.Dodge = cached.Attack = cached.Block = cached.Run = cached.Sneak = cached.Eitr = 0f;
-            Inventory inventory = ((Humanoid)player).GetInventory();
+            Inventory inventory = player.GetInventory();
             if (inventory == null) return cached;
 
             foreach (ItemDrop.ItemData item in inventory.GetEquippedItems())
@@ -50,18 +50,18 @@ namespace QuanoTia.Patches
                 float movement = shared.m_movementModifier;
                 // Lifts each legendary item's movement penalty by 0.01, or cancels it when it is
                 // smaller than that. Example: -0.05 becomes -0.04; -0.005 becomes 0.
-                if (movement < 0f) cached.Movement += Math.Min(0f, movement + 0.01f) - movement;
+                if (movement < 0f) cached.Movement += Math.Min(0f, movement + RarityLegendaryBonuses.GlobalMovementModifierBonus) - movement;
 
                 switch (shared.m_itemType)
                 {
                     // These are negative amounts added to vanilla's stamina modifier sums, one
                     // bonus per legendary armour piece.
-                    case ItemDrop.ItemData.ItemType.Helmet: cached.Dodge += -0.02f; break;
-                    case ItemDrop.ItemData.ItemType.Chest: cached.Attack += -0.02f; break;
-                    case ItemDrop.ItemData.ItemType.Legs: cached.Run += -0.02f; break;
+                    case ItemDrop.ItemData.ItemType.Helmet: cached.Dodge += RarityLegendaryBonuses.HelmetDodgeStaminaBonus; break;
+                    case ItemDrop.ItemData.ItemType.Chest: cached.Attack += RarityLegendaryBonuses.ChestAttackStaminaBonus; break;
+                    case ItemDrop.ItemData.ItemType.Legs: cached.Run += RarityLegendaryBonuses.LegsRunStaminaBonus; break;
                     case ItemDrop.ItemData.ItemType.Shield:
                         // Tower shields get no block-stamina bonus.
-                        if (!RarityLegendaryBonuses.IsTowerShield(item)) cached.Block += -0.05f;
+                        if (!RarityLegendaryBonuses.IsTowerShield(item)) cached.Block += RarityLegendaryBonuses.ShieldBlockStaminaBonus;
                         break;
                 }
 
@@ -70,18 +70,18 @@ namespace QuanoTia.Patches
                 if (!item.IsWeapon()) continue;
                 bool twoHanded = item.IsTwoHanded();
                 if (RarityLegendaryBonuses.UsesEitrForAnyAttack(item))
-                    cached.Eitr += twoHanded ? 0.06f : 0.03f;
+                    cached.Eitr += twoHanded ? RarityLegendaryBonuses.MagicEitrRegenBonus2H : RarityLegendaryBonuses.MagicEitrRegenBonus1H;
 
                 switch (shared.m_skillType)
                 {
-                    case Skills.SkillType.Axes: cached.Dodge += twoHanded ? -0.04f : -0.02f; break;
-                    case Skills.SkillType.Swords: cached.Block += twoHanded ? -0.04f : -0.02f; break;
-                    case Skills.SkillType.Bows: cached.Attack += -0.02f; break;
-                    case Skills.SkillType.Crossbows: cached.Attack += -0.03f; break;
-                    case Skills.SkillType.Pickaxes: cached.Attack += -0.05f; break;
-                    case Skills.SkillType.Spears: cached.Run += -0.02f; break;
-                    case Skills.SkillType.Polearms: cached.Run += -0.04f; break;
-                    case Skills.SkillType.Knives: cached.Sneak += -0.08f; break;
+                    case Skills.SkillType.Axes: cached.Dodge += twoHanded ? RarityLegendaryBonuses.AxeDodgeStaminaBonus2H : RarityLegendaryBonuses.AxeDodgeStaminaBonus1H; break;
+                    case Skills.SkillType.Swords: cached.Block += twoHanded ? RarityLegendaryBonuses.SwordBlockStaminaBonus2H : RarityLegendaryBonuses.SwordBlockStaminaBonus1H; break;
+                    case Skills.SkillType.Bows: cached.Attack += RarityLegendaryBonuses.BowAttackStaminaBonus; break;
+                    case Skills.SkillType.Crossbows: cached.Attack += RarityLegendaryBonuses.CrossbowAttackStaminaBonus; break;
+                    case Skills.SkillType.Pickaxes: cached.Attack += RarityLegendaryBonuses.PickaxeAttackStaminaBonus; break;
+                    case Skills.SkillType.Spears: cached.Run += RarityLegendaryBonuses.SpearRunStaminaBonus; break;
+                    case Skills.SkillType.Polearms: cached.Run += RarityLegendaryBonuses.PolearmRunStaminaBonus; break;
+                    case Skills.SkillType.Knives: cached.Sneak += RarityLegendaryBonuses.KnifeSneakStaminaBonus; break;
                 }
             }
 
