@@ -18,7 +18,7 @@ namespace QuanoTia.Patches
         /// </summary>
         private static void Prefix(out List<ItemDrop.ItemData> __state)
         {
-            __state = Player.m_localPlayer != null ? new List<ItemDrop.ItemData>(((Humanoid)Player.m_localPlayer).GetInventory().GetAllItems()) : null;
+            __state = Player.m_localPlayer != null ? new List<ItemDrop.ItemData>(Player.m_localPlayer.GetInventory().GetAllItems()) : null;
         }
 
         private static void Postfix(InventoryGui __instance, List<ItemDrop.ItemData> __state)
@@ -41,7 +41,7 @@ namespace QuanoTia.Patches
             // item from being rerolled or paying XP twice.
             ItemDrop.ItemData crafted = FindNewestMatchingItem(player, source.m_shared.m_name);
             if (crafted == null || (__state != null && __state.Contains(crafted))) return;
-            if (crafted.m_customData != null && crafted.m_customData.ContainsKey("Brivovel.Rarity")) return;
+            if (crafted.m_customData != null && crafted.m_customData.ContainsKey(RarityData.KeyRarity)) return;
 
             float factor = RarityMath.GetRuneforgingFactor();
             ItemRarity rarity = RarityMath.RollCraftedRarity(factor);
@@ -66,7 +66,7 @@ namespace QuanoTia.Patches
 
         private static ItemDrop.ItemData FindNewestMatchingItem(Player player, string sharedName)
         {
-            var items = ((Humanoid)player).GetInventory().GetAllItems();
+            var items = player.GetInventory().GetAllItems();
             for (int i = items.Count - 1; i >= 0; i--)
             {
                 if (items[i] != null && items[i].m_shared.m_name == sharedName) return items[i];
@@ -98,10 +98,10 @@ namespace QuanoTia.Patches
             if (string.IsNullOrEmpty(name)) name = loc.Localize(item.m_shared.m_name);
             // A custom name wins over the localized name. Example: "Name [Label] x3"; Common drops
             // the label and a single item drops the count.
-            string posfix = rarity == ItemRarity.Common ? "" : " [" + def.LocalizedLabel + "]";
+            string rarityLabel = rarity == ItemRarity.Common ? "" : " [" + def.LocalizedLabel + "]";
             string stack = item.m_stack > 1 ? " x" + item.m_stack : "";
 
-            __result = "<color=" + def.HexColor + ">" + name + posfix + stack + "</color>\n" +
+            __result = "<color=" + def.HexColor + ">" + name + rarityLabel + stack + "</color>\n" +
                        "[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup";
 
             __result = loc.Localize(__result);

@@ -195,7 +195,7 @@ namespace QuanoTia.Resources
             amount = 0;
             if (player == null || entry == null || entry.Item == null || entry.Item.m_itemData == null || entry.Item.m_itemData.m_shared == null) return false;
 
-            Inventory playerInventory = ((Humanoid)player).GetInventory();
+            Inventory playerInventory = player.GetInventory();
             if (playerInventory == null) return false;
 
             string sharedName = entry.Item.m_itemData.m_shared.m_name;
@@ -236,7 +236,7 @@ namespace QuanoTia.Resources
             Dictionary<string, int> totals = new Dictionary<string, int>(StringComparer.Ordinal);
             if (player == null || cost == null) return totals;
 
-            Inventory playerInventory = ((Humanoid)player).GetInventory();
+            Inventory playerInventory = player.GetInventory();
             List<Container> nearby = GetNearbyContainers(player);
 
             for (int i = 0; i < cost.Count; i++)

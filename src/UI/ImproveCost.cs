@@ -56,7 +56,7 @@ namespace QuanoTia.UI
                 // The cost scales the level-1 amount of each recipe requirement.
                 int baseAmount = req.GetAmount(1);
                 // Rounds up, e.g. 5 × 1.2 = 6.0 gives 6 and 4 × 1.2 = 4.8 gives 5.
-                int scaled = Mathf.CeilToInt((float)baseAmount * mult);
+                int scaled = Mathf.CeilToInt(baseAmount * mult);
                 // A positive base amount always costs at least 1, even when the factor is zero or
                 // negative.
                 if (scaled <= 0 && baseAmount > 0) scaled = 1;

@@ -474,7 +474,7 @@ namespace QuanoTia.UI
                 BuildImproveList(gui, false);
                 return;
             }
-            if ((int)after > (int)MaximumRarityRules.GetLimit(item))
+            if (after > MaximumRarityRules.GetLimit(item))
             {
                 BuildImproveList(gui, false);
                 return;

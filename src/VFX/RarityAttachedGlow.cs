@@ -450,7 +450,7 @@ namespace QuanoTia.VFX
                 if (_glow != null)
                 {
                     var main = _glow.main;
-                    main.startColor = (ParticleSystem.MinMaxGradient)color;
+                    main.startColor = color;
                 }
 
                 if (_renderer != null && _renderer.sharedMaterial != null)
@@ -463,7 +463,7 @@ namespace QuanoTia.VFX
             {
                 var emission = _glow.emission;
                 // Applied on every refresh, so tuning changes take effect without a rarity change.
-                emission.rateOverTime = (ParticleSystem.MinMaxCurve)tuning.EquippedGlowEmission;
+                emission.rateOverTime = tuning.EquippedGlowEmission;
             }
         }
 
