@@ -429,7 +429,7 @@ namespace QuanoTia.Admin
 
             if (int.TryParse(raw, out int rarityInt))
             {
-                if (rarityInt < 0 || rarityInt > 4)
+                if (rarityInt < (int)ItemRarity.Common || rarityInt > (int)ItemRarity.Legendary)
                 {
                     return false;
                 }

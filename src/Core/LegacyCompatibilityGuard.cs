@@ -85,7 +85,7 @@ namespace QuanoTia.Core
                 // This mod's own Harmony id is excluded so its patches on these methods stay.
                 // Distinct means one Unpatch per owner per method.
                 string[] owners = (patches.Owners ?? Enumerable.Empty<string>())
-                    .Where(owner => !string.IsNullOrEmpty(owner) && !string.Equals(owner, "brivovel.beldevio.Runeforging", StringComparison.Ordinal))
+                    .Where(owner => !string.IsNullOrEmpty(owner) && !string.Equals(owner, Plugin.ModGuid, StringComparison.Ordinal))
                     .Distinct(StringComparer.Ordinal)
                     .ToArray();
 

@@ -20,7 +20,7 @@ namespace QuanoTia.Resources
         /// Excluded from every Harmony owner scan, so this plugin's own patches never count as an
         /// external provider.
         /// </summary>
-        private const string OwnPluginGuid = "brivovel.beldevio.Runeforging";
+        private const string OwnPluginGuid = Plugin.ModGuid;
 
         private static bool _playerContractMethodsResolved;
         private static MethodInfo _haveRequirementsMethod;

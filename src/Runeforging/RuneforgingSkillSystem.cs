@@ -21,7 +21,7 @@ public static class RuneforgingSkillSystem
         // Clearing first keeps repeated Initialize calls from leaving keys built from an earlier
         // SkillType.
         ByAlias.Clear();
-        AddAlias("runeforging",  SkillType);
+        AddAlias(RuneforgingSkill.InternalKey, SkillType);
         AddAlias("rune forging", SkillType);
         AddAlias("runeforge",    SkillType);
 
@@ -31,7 +31,7 @@ public static class RuneforgingSkillSystem
         AddAlias("skill_" + ((int)SkillType).ToString(), SkillType);
         // After sanitizing, "Runeforging" and "rune forging" give the same key as "runeforging".
         // AddAlias keeps only the first entry, so these add nothing new.
-        AddAlias("Runeforging",  SkillType);
+        AddAlias(RuneforgingSkill.EnglishName, SkillType);
 
         // When a local player already exists at initialization, its def is refreshed immediately
         // instead of waiting for the next Awake or Load.
@@ -331,7 +331,7 @@ public static class RuneforgingSkillSystem
         var skill = RuneforgingSkill.Instance;
         def.m_skill = skill.SkillType;
         def.m_icon = skill.Icon;
-        def.m_description = "$brivovel_runeforging_skill_desc";
+        def.m_description = RuneforgingSkill.DescToken;
         // The increment is read from the live runtime step on every call,
         // never a creation-time constant.
         def.m_increseStep = RarityProgression.RuntimeSkillIncreaseStep;
@@ -391,8 +391,8 @@ public static class RuneforgingSkillSystem
         string lower = text.ToLowerInvariant();
         // A row matches when its text contains the numeric type value or "runeforging".
         return lower.Contains(((int)SkillType).ToString()) ||
-               lower.Contains("runeforging") ||
-               lower.Contains("Runeforging".ToLowerInvariant());
+               lower.Contains(RuneforgingSkill.InternalKey) ||
+               lower.Contains(RuneforgingSkill.EnglishName.ToLowerInvariant());
     }
 
     // =========================================================================
@@ -488,7 +488,7 @@ public static class RuneforgingSkillSystem
         // Skills Reworked guard:
         // Our snapshot is taken right after the native load, before SkillsReworked's own handling.
         [HarmonyPatch(typeof(Skills), nameof(Skills.Load), new Type[] { typeof(ZPackage) })]
-        [HarmonyBefore("M2Valheim.SkillsReworked")]
+        [HarmonyBefore(SkillsReworkedDisplayCompat.PluginGuid)]
         private static class Skills_Load_Patch
         {
             [HarmonyPostfix]
@@ -501,8 +501,8 @@ public static class RuneforgingSkillSystem
                 EnsureSkillSeeded(__instance, SkillType);
 
                 var player = ResolvePlayer(__instance);
-                // Foundation layer: snapshot SR-visible level + XP before Player.Load can
-                // run SkillsReworked rebalance callbacks. Rebinder restores/validates later.
+                // Snapshot the SR-visible level + XP before Player.Load can run SkillsReworked
+                // rebalance callbacks. The Player.Load postfix restores it later.
                 if (player != null)
                     RuneforgingSkillPersistence.CaptureNativeLoadSnapshot(player);
             }
@@ -525,7 +525,7 @@ public static class RuneforgingSkillSystem
         // SkillsReworked may rebind/rebalance after Player.Load. Priority 0 lets their
         // rebalance settle first; then the RUNEFORGING state is restored.
         [HarmonyPatch(typeof(Player), nameof(Player.Load))]
-        [HarmonyAfter("M2Valheim.SkillsReworked")]
+        [HarmonyAfter(SkillsReworkedDisplayCompat.PluginGuid)]
         private static class Player_Load_Patch
         {
             [HarmonyPostfix]
@@ -569,7 +569,7 @@ public static class RuneforgingSkillSystem
 
                     // Only the name text and the icon are replaced; the rest of the row stays as
                     // the dialog built it.
-                    nt.text = QuanoTia.LocalizationSystem.TranslationTool.Localize("$brivovel_runeforging_skill_name");
+                    nt.text = QuanoTia.LocalizationSystem.TranslationTool.Localize(RuneforgingSkill.NameToken);
                     var icon = FindSkillIcon(el);
                     if (icon != null) icon.sprite = RuneforgingSkill.Instance.Icon;
                 }
@@ -586,7 +586,7 @@ public static class RuneforgingSkillSystem
     {
         [HarmonyPrefix]
         [HarmonyPriority(Priority.VeryHigh)]
-        [HarmonyBefore("M2Valheim.SkillsReworked")]
+        [HarmonyBefore(SkillsReworkedDisplayCompat.PluginGuid)]
         private static bool Prefix(Skills __instance, string name, float value, bool showMessage)
         {
             // Any exception inside the prefix lets the original command run.
@@ -618,11 +618,11 @@ public static class RuneforgingSkillSystem
                 if (showMessage && player != null)
                 {
                     player.Message(MessageHud.MessageType.TopLeft,
-                        QuanoTia.LocalizationSystem.TranslationTool.Format("$brivovel_skill_increased", QuanoTia.LocalizationSystem.TranslationTool.Localize("$brivovel_runeforging_skill_name"), ((int)s.m_level).ToString()),
+                        QuanoTia.LocalizationSystem.TranslationTool.Format("$brivovel_skill_increased", QuanoTia.LocalizationSystem.TranslationTool.Localize(RuneforgingSkill.NameToken), ((int)s.m_level).ToString()),
                         0, RuneforgingSkill.Instance.Icon);
                 }
                 if (Console.instance != null)
-                    Console.instance.Print(QuanoTia.LocalizationSystem.TranslationTool.Format("$brivovel_skill_console_value", QuanoTia.LocalizationSystem.TranslationTool.Localize("$brivovel_runeforging_skill_name"), ((int)s.m_level).ToString()));
+                    Console.instance.Print(QuanoTia.LocalizationSystem.TranslationTool.Format("$brivovel_skill_console_value", QuanoTia.LocalizationSystem.TranslationTool.Localize(RuneforgingSkill.NameToken), ((int)s.m_level).ToString()));
                 // Returning false skips the original CheatRaiseSkill.
                 return false;
             }
@@ -635,7 +635,7 @@ public static class RuneforgingSkillSystem
     {
         [HarmonyPrefix]
         [HarmonyPriority(Priority.VeryHigh)]
-        [HarmonyBefore("M2Valheim.SkillsReworked")]
+        [HarmonyBefore(SkillsReworkedDisplayCompat.PluginGuid)]
         private static bool Prefix(Skills __instance, string name)
         {
             try
@@ -658,7 +658,7 @@ public static class RuneforgingSkillSystem
                 }
 
                 if (Console.instance != null)
-                    Console.instance.Print(QuanoTia.LocalizationSystem.TranslationTool.Format("$brivovel_skill_console_reset", QuanoTia.LocalizationSystem.TranslationTool.Localize("$brivovel_runeforging_skill_name")));
+                    Console.instance.Print(QuanoTia.LocalizationSystem.TranslationTool.Format("$brivovel_skill_console_reset", QuanoTia.LocalizationSystem.TranslationTool.Localize(RuneforgingSkill.NameToken)));
                 // Returning false skips the original CheatResetSkill.
                 return false;
             }
