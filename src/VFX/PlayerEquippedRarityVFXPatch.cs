@@ -73,7 +73,7 @@ namespace QuanoTia.VFX
 
             // Each player scans its equipment at most every 0.2 s. Glows that already exist
             // refresh on their own timer.
-            refreshClock.Next = Time.time + 0.2f;
+            refreshClock.Next = Time.time + RarityVisualSettings.PlayerEquippedPatchRefreshInterval;
 
             var visEquipment = FI_VisEquipment != null ? FI_VisEquipment.GetValue(__instance) as VisEquipment : null;
             if (visEquipment == null)

@@ -70,7 +70,7 @@ namespace QuanoTia.VFX
             // item or its rarity changes.
             if (Time.time < _nextRefresh) return;
 
-            _nextRefresh = Time.time + 0.15f;
+            _nextRefresh = Time.time + RarityVisualSettings.EquippedRefreshInterval;
             Refresh(false);
         }
 
@@ -124,7 +124,7 @@ namespace QuanoTia.VFX
         {
             RarityVFXFactory.EnsureInitialized();
 
-            _root = new GameObject("Brivovel_AttachedRarityGlow");
+            _root = new GameObject(RarityVisualSettings.EquippedRootName);
             _root.transform.SetParent(transform, false);
             _root.transform.localPosition = Vector3.zero;
             _root.transform.localRotation = Quaternion.identity;
@@ -158,7 +158,7 @@ namespace QuanoTia.VFX
             // With no usable bounds the glow sits at the profile offset with a 0.4 sphere or a 0.4
             // cube.
             var localCenter = profile.LocalOffset;
-            var radius = 0.4f;
+            var radius = RarityVisualSettings.EquippedDefaultRadius;
             var boxSize = Vector3.one * 0.4f;
 
             if (hasBounds)
@@ -190,19 +190,19 @@ namespace QuanoTia.VFX
                 case EquippedGlowShapeKind.Box:
                     shape.shapeType = ParticleSystemShapeType.Box;
                     shape.scale = boxSize;
-                    shape.radiusThickness = 1f;
+                    shape.radiusThickness = RarityVisualSettings.EquippedBoxRadiusThickness;
                     break;
                 case EquippedGlowShapeKind.FlatBox:
                     shape.shapeType = ParticleSystemShapeType.Box;
                     shape.scale = FlattenSmallestAxis(boxSize, profile.BoxThickness);
-                    shape.radiusThickness = 1f;
+                    shape.radiusThickness = RarityVisualSettings.EquippedBoxRadiusThickness;
                     break;
                 default:
                     shape.shapeType = ParticleSystemShapeType.Sphere;
                     shape.radius = radius;
                     // Only the outer 18% of the sphere radius emits, so the glow forms a shell
                     // around the item rather than filling it.
-                    shape.radiusThickness = 0.18f;
+                    shape.radiusThickness = RarityVisualSettings.EquippedArmorSphereRadiusThickness;
                     break;
             }
         }
@@ -244,7 +244,7 @@ namespace QuanoTia.VFX
             var shape = _glow.shape;
             shape.shapeType = ParticleSystemShapeType.Box;
             shape.scale = GetManualBoxSize(_item, profile);
-            shape.radiusThickness = 1f;
+            shape.radiusThickness = RarityVisualSettings.EquippedBoxRadiusThickness;
         }
 
         /// <summary>
@@ -319,10 +319,10 @@ namespace QuanoTia.VFX
                 ShapeKind = EquippedGlowShapeKind.Sphere,
                 LocalOffset = Vector3.zero,
                 LocalEulerAngles = Vector3.zero,
-                RadiusMultiplier = 0.4f,
-                RadiusExtra = 0.02f,
-                MinRadius = 0.3f,
-                MaxRadius = 0.5f,
+                RadiusMultiplier = RarityVisualSettings.EquippedRadiusMultiplier,
+                RadiusExtra = RarityVisualSettings.EquippedRadiusExtra,
+                MinRadius = RarityVisualSettings.EquippedMinRadius,
+                MaxRadius = RarityVisualSettings.EquippedMaxRadius,
                 BoxSizeMultiplier = 1f,
                 BoxThickness = 0.15f
             };
@@ -334,20 +334,20 @@ namespace QuanoTia.VFX
             {
                 case ItemDrop.ItemData.ItemType.Helmet:
                     profile.ShapeKind = EquippedGlowShapeKind.Sphere;
-                    profile.LocalOffset = new Vector3(0f, 0.0f, 0.02f);
-                    profile.RadiusMultiplier = 0.75f;
-                    profile.RadiusExtra = 0.08f;
-                    profile.MinRadius = 0.1f;
-                    profile.MaxRadius = 0.3f;
+                    profile.LocalOffset = new Vector3(0f, RarityVisualSettings.EquippedHelmetYOffset, RarityVisualSettings.EquippedHelmetForwardOffset);
+                    profile.RadiusMultiplier = RarityVisualSettings.EquippedHelmetRadiusMultiplier;
+                    profile.RadiusExtra = RarityVisualSettings.EquippedHelmetRadiusExtra;
+                    profile.MinRadius = RarityVisualSettings.EquippedHelmetMinRadius;
+                    profile.MaxRadius = RarityVisualSettings.EquippedHelmetMaxRadius;
                     break;
 
                 case ItemDrop.ItemData.ItemType.Chest:
                     profile.ShapeKind = EquippedGlowShapeKind.Sphere;
-                    profile.LocalOffset = new Vector3(0f, 0.08f, 0f);
-                    profile.RadiusMultiplier = 0.95f;
-                    profile.RadiusExtra = 0.16f;
+                    profile.LocalOffset = new Vector3(0f, RarityVisualSettings.EquippedChestYOffset, 0f);
+                    profile.RadiusMultiplier = RarityVisualSettings.EquippedChestRadiusMultiplier;
+                    profile.RadiusExtra = RarityVisualSettings.EquippedChestRadiusExtra;
                     profile.MinRadius = 0.34f;
-                    profile.MaxRadius = 0.62f;
+                    profile.MaxRadius = RarityVisualSettings.EquippedChestMaxRadius;
                     break;
 
                 case ItemDrop.ItemData.ItemType.Legs:
@@ -361,50 +361,50 @@ namespace QuanoTia.VFX
 
                 case ItemDrop.ItemData.ItemType.Shoulder:
                     profile.ShapeKind = EquippedGlowShapeKind.FlatBox;
-                    profile.LocalOffset = new Vector3(0f, 0.10f, -0.01f);
-                    profile.BoxSizeMultiplier = 0.72f;
-                    profile.BoxThickness = 0.06f;
-                    profile.RadiusMultiplier = 0.9f;
-                    profile.RadiusExtra = 0.18f;
-                    profile.MinRadius = 0.2f;
-                    profile.MaxRadius = 0.5f;
+                    profile.LocalOffset = new Vector3(0f, RarityVisualSettings.EquippedCapeYOffset, RarityVisualSettings.EquippedCapeBackOffset);
+                    profile.BoxSizeMultiplier = RarityVisualSettings.EquippedCapeBoxSizeMultiplier;
+                    profile.BoxThickness = RarityVisualSettings.EquippedCapeBoxThickness;
+                    profile.RadiusMultiplier = RarityVisualSettings.EquippedCapeRadiusMultiplier;
+                    profile.RadiusExtra = RarityVisualSettings.EquippedCapeRadiusExtra;
+                    profile.MinRadius = RarityVisualSettings.EquippedCapeMinRadius;
+                    profile.MaxRadius = RarityVisualSettings.EquippedCapeMaxRadius;
                     break;
 
                 case ItemDrop.ItemData.ItemType.Shield:
                     profile.ShapeKind = EquippedGlowShapeKind.FlatBox;
-                    profile.LocalOffset = new Vector3(0f, -0.01f, 0.03f);
+                    profile.LocalOffset = new Vector3(0f, RarityVisualSettings.EquippedShieldYOffset, RarityVisualSettings.EquippedShieldForwardOffset);
                     profile.LocalEulerAngles = new Vector3(90f, 0f, 0f);
-                    profile.BoxSizeMultiplier = 1.1f;
-                    profile.BoxThickness = 0.5f;
-                    profile.RadiusMultiplier = 0.9f;
-                    profile.RadiusExtra = 0.1f;
-                    profile.MinRadius = 0.2f;
-                    profile.MaxRadius = 0.5f;
+                    profile.BoxSizeMultiplier = RarityVisualSettings.EquippedShieldBoxSizeMultiplier;
+                    profile.BoxThickness = RarityVisualSettings.EquippedShieldBoxThickness;
+                    profile.RadiusMultiplier = RarityVisualSettings.EquippedShieldRadiusMultiplier;
+                    profile.RadiusExtra = RarityVisualSettings.EquippedShieldRadiusExtra;
+                    profile.MinRadius = RarityVisualSettings.EquippedShieldMinRadius;
+                    profile.MaxRadius = RarityVisualSettings.EquippedShieldMaxRadius;
                     break;
 
                 case ItemDrop.ItemData.ItemType.OneHandedWeapon:
                 case ItemDrop.ItemData.ItemType.Torch:
                     profile.LocalEulerAngles = Vector3.zero;
                     profile.ShapeKind = EquippedGlowShapeKind.Box;
-                    profile.LocalOffset = new Vector3(0f, -0.05f, 0.15f);
-                    profile.BoxSizeMultiplier = 1.1f;
-                    profile.BoxThickness = 0.018f;
-                    profile.RadiusMultiplier = 0.22f;
-                    profile.RadiusExtra = 0.0f;
-                    profile.MinRadius = 0.04f;
-                    profile.MaxRadius = 0.08f;
+                    profile.LocalOffset = new Vector3(0f, RarityVisualSettings.EquippedWeaponYOffset, RarityVisualSettings.EquippedWeaponForwardOffset);
+                    profile.BoxSizeMultiplier = RarityVisualSettings.EquippedWeaponBoxSizeMultiplier;
+                    profile.BoxThickness = RarityVisualSettings.EquippedWeaponBoxThickness;
+                    profile.RadiusMultiplier = RarityVisualSettings.EquippedWeaponRadiusMultiplier;
+                    profile.RadiusExtra = RarityVisualSettings.EquippedWeaponRadiusExtra;
+                    profile.MinRadius = RarityVisualSettings.EquippedWeaponMinRadius;
+                    profile.MaxRadius = RarityVisualSettings.EquippedWeaponMaxRadius;
                     break;
 
                 case ItemDrop.ItemData.ItemType.Bow:
                     profile.ShapeKind = EquippedGlowShapeKind.Box;
-                    profile.LocalOffset = new Vector3(0f, 0.0f, 0.12f);
+                    profile.LocalOffset = new Vector3(0f, RarityVisualSettings.EquippedBowYOffset, RarityVisualSettings.EquippedBowForwardOffset);
                     profile.LocalEulerAngles = RarityVisualSettings.EquippedBowEulerAngles;
-                    profile.BoxSizeMultiplier = 1.05f;
-                    profile.BoxThickness = 0.018f;
-                    profile.RadiusMultiplier = 0.22f;
-                    profile.RadiusExtra = 0.0f;
-                    profile.MinRadius = 0.04f;
-                    profile.MaxRadius = 0.08f;
+                    profile.BoxSizeMultiplier = RarityVisualSettings.EquippedBowBoxSizeMultiplier;
+                    profile.BoxThickness = RarityVisualSettings.EquippedBowBoxThickness;
+                    profile.RadiusMultiplier = RarityVisualSettings.EquippedWeaponRadiusMultiplier;
+                    profile.RadiusExtra = RarityVisualSettings.EquippedWeaponRadiusExtra;
+                    profile.MinRadius = RarityVisualSettings.EquippedWeaponMinRadius;
+                    profile.MaxRadius = RarityVisualSettings.EquippedWeaponMaxRadius;
                     break;
 
                 case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
@@ -417,20 +417,20 @@ namespace QuanoTia.VFX
                         || item.m_shared.m_skillType == Skills.SkillType.Swords
                         || item.m_shared.m_skillType == Skills.SkillType.Axes)
                     {
-                        profile.LocalOffset = new Vector3(0f, -0.05f, 0.38f);
-                        profile.BoxSizeMultiplier = 0.9f;
-                        profile.BoxThickness = 0.03f;
+                        profile.LocalOffset = new Vector3(0f, RarityVisualSettings.EquippedTwoHandedHeadHeavyYOffset, RarityVisualSettings.EquippedTwoHandedHeadHeavyForwardOffset);
+                        profile.BoxSizeMultiplier = RarityVisualSettings.EquippedTwoHandedHeadHeavyBoxSizeMultiplier;
+                        profile.BoxThickness = RarityVisualSettings.EquippedTwoHandedHeadHeavyBoxThickness;
                     }
                     else 
                     {
-                        profile.LocalOffset = new Vector3(0f, -0.05f, 0.15f);
-                        profile.BoxSizeMultiplier = 1.1f;
-                        profile.BoxThickness = 0.018f;
+                        profile.LocalOffset = new Vector3(0f, RarityVisualSettings.EquippedWeaponYOffset, RarityVisualSettings.EquippedWeaponForwardOffset);
+                        profile.BoxSizeMultiplier = RarityVisualSettings.EquippedWeaponBoxSizeMultiplier;
+                        profile.BoxThickness = RarityVisualSettings.EquippedWeaponBoxThickness;
                     }
-                    profile.RadiusMultiplier = 0.22f;
-                    profile.RadiusExtra = 0.0f;
-                    profile.MinRadius = 0.04f;
-                    profile.MaxRadius = 0.08f;
+                    profile.RadiusMultiplier = RarityVisualSettings.EquippedWeaponRadiusMultiplier;
+                    profile.RadiusExtra = RarityVisualSettings.EquippedWeaponRadiusExtra;
+                    profile.MinRadius = RarityVisualSettings.EquippedWeaponMinRadius;
+                    profile.MaxRadius = RarityVisualSettings.EquippedWeaponMaxRadius;
                     break;
             }
 
