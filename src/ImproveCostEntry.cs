@@ -1,10 +1,4 @@
-using System . Reflection ;
-using System . Runtime . CompilerServices ;
-using QuanoTia . Core ;
-using TMPro ;
-using UnityEngine ;
-
-namespace QuanoTia . UI ;
+namespace QuanoTia.UI;
 
 /// <summary>
 /// One item paired with a count.

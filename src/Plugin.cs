@@ -237,11 +237,7 @@ namespace QuanoTia
             RuneforgingImproveXPToEpicEntry.SettingChanged += delegate { ApplySyncedConfig(); };
             RuneforgingImproveXPToLegendaryEntry.SettingChanged += delegate { ApplySyncedConfig(); };
             // loading UI icon for the menu
-            runeforging_icon = assetBundle.LoadAsset<Sprite>(folderPath + string.Concat(new string[]
-			{
-				"runeforging",
-				iconExtension
-			}));
+            runeforging_icon = assetBundle.LoadAsset<Sprite>(folderPath + "runeforging" + iconExtension);
             rarityGlowMaterial = assetBundle.LoadAsset<Material>(folderPath + "rarityglow.mat");
 
             // rarity system setup
@@ -257,7 +253,7 @@ namespace QuanoTia
             // and rarity and skill setup above are in place.
             Harmony.PatchAll();
 
-            Logger.LogInfo("[Runeforging bootstrap 4/4] Brivovel Runeforging 1.2.0 loaded.");
+            Logger.LogInfo("[Runeforging bootstrap 4/4] " + ModName + " " + ModVersion + " loaded.");
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using UnityEngine;
 using QuanoTia.Runeforging;
-using QuanoTia;
 
 namespace QuanoTia
 {

@@ -1,5 +1,4 @@
 using QuanoTia.Core;
-using QuanoTia.LocalizationSystem;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;

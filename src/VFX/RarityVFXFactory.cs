@@ -9,12 +9,12 @@ public static class RarityVFXFactory
 {
     /// <summary>
     /// Reading both properties builds the cached materials now instead of when the first drop
-    /// appears. The locals are never used; the getter side effect is the point.
+    /// appears; the getter side effect is the point.
     /// </summary>
     public static void EnsureInitialized()
     {
-        Material beam = BeamMaterial;
-        Material particle = FallbackParticleMaterial;
+        _ = BeamMaterial;
+        _ = FallbackParticleMaterial;
     }
 
     private static Material _beamMaterial;
